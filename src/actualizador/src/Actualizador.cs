@@ -1,0 +1,4 @@
+namespace EldeLor;
+
+/// <summary>Resultado de una comprobación.</summary>
+internal enum Resultado { Nada, Esperando, Lanzado }
