@@ -86,7 +86,7 @@ namespace EldeLor
                 try
                 {
                     EventWaitHandle ahora;
-                    if (EventWaitHandle.TryOpenExisting(ambito + @"\Reanco-" + C.Clave + "-ahora", EventWaitHandleRights.Modify, out ahora))
+                    if (EventWaitHandle.TryOpenExisting(ambito + @"\Pelsanor-" + C.Clave + "-ahora", EventWaitHandleRights.Modify, out ahora))
                         using (ahora) ahora.Set();
                 }
                 catch (Exception) { }

@@ -113,8 +113,14 @@ internal sealed class Instalacion : IDisposable
     /// <summary>Lo que el instalador de pega anotó al arrancar, cuando lo haya hecho.</summary>
     public static string Esperar(string ruta, int segundos = 30)
     {
-        for (int i = 0; i < segundos * 10 && !(File.Exists(ruta) && new FileInfo(ruta).Length > 0); i++) Thread.Sleep(100);
+        Hasta(() => File.Exists(ruta) && new FileInfo(ruta).Length > 0, segundos);
         return File.Exists(ruta) ? File.ReadAllText(ruta).Trim() : "";
+    }
+
+    public static bool Hasta(Func<bool> cumplido, int segundos)
+    {
+        for (int i = 0; i < segundos * 10 && !cumplido(); i++) Thread.Sleep(100);
+        return cumplido();
     }
 
     public void Dispose()
