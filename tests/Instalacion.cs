@@ -29,7 +29,7 @@ internal sealed class Instalacion : IDisposable
     public string Web => Path.Combine(Raiz, "web");
     public string Datos => Path.Combine(Home, ".local/share/EldeLor/actualizador");
     public readonly string Url;
-    public readonly List<string> Pedidos = new List<string>();
+    private readonly List<string> Pedidos = new List<string>();
     private readonly HttpListener _servidor = new HttpListener();
 
     public Instalacion(string version = "1.0.0")
