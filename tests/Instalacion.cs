@@ -29,14 +29,14 @@ internal sealed class Instalacion : IDisposable
     public string Web => Path.Combine(Raiz, "web");
     public string Datos => Path.Combine(Home, ".local/share/EldeLor/actualizador");
     public readonly string Url;
-    private readonly List<string> Pedidos = new List<string>();
+    private readonly List<string> _pedidos = new List<string>();
     private readonly HttpListener _servidor = new HttpListener();
 
     public Instalacion(string version = "1.0.0")
     {
         foreach (var d in new[] { Programa, Home, Web }) Directory.CreateDirectory(d);
         foreach (var f in new[] { "EldeLor.exe", "actualizador.json" }) File.Copy(Path.Combine(Salida, f), Path.Combine(Programa, f));
-        if (version != null) File.WriteAllText(Path.Combine(Programa, "version.txt"), version);
+        File.WriteAllText(Path.Combine(Programa, "version.txt"), version);
 
         var libre = new TcpListener(IPAddress.Loopback, 0);
         libre.Start(); Url = "http://127.0.0.1:" + ((IPEndPoint)libre.LocalEndpoint).Port + "/"; libre.Stop();
@@ -51,13 +51,13 @@ internal sealed class Instalacion : IDisposable
         try { c = _servidor.EndGetContext(r); _servidor.BeginGetContext(Servir, null); }
         catch (Exception) { return; }
         string nombre = c.Request.Url.AbsolutePath.TrimStart('/'), ruta = Path.Combine(Web, nombre);
-        lock (Pedidos) Pedidos.Add(nombre);
+        lock (_pedidos) _pedidos.Add(nombre);
         if (File.Exists(ruta)) { var b = File.ReadAllBytes(ruta); c.Response.OutputStream.Write(b, 0, b.Length); }
         else c.Response.StatusCode = 404;
         c.Response.Close();
     }
 
-    public int Veces(string nombre) { lock (Pedidos) return Pedidos.Count(p => p == nombre); }
+    public int Veces(string nombre) { lock (_pedidos) return _pedidos.Count(p => p == nombre); }
 
     /// <summary>Sube un fichero (por defecto el instalador de pega) y devuelve su sha256.</summary>
     public string Subir(string nombre, string origen = null)
