@@ -75,8 +75,7 @@ namespace EldeLor
                 new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null),
                 EventWaitHandleRights.FullControl, AccessControlType.Allow));
 
-            bool creado;
-            return new EventWaitHandle(false, EventResetMode.AutoReset, nombre, out creado, seguridad);
+            return new EventWaitHandle(false, EventResetMode.AutoReset, nombre, out _, seguridad);
         }
 
         /// <summary>Despierta a los bucles que escuchan «aplícala ya», el de todos y el de este usuario.</summary>
@@ -201,15 +200,15 @@ namespace EldeLor
         {
             try
             {
-                var pregunta = Peticion(DireccionManifiesto, instalada);
-                pregunta.Timeout = pregunta.ReadWriteTimeout = 5000;   // el manifiesto es pequeño; si no sale, en silencio
+                var peticion = Peticion(DireccionManifiesto, instalada);
+                peticion.Timeout = peticion.ReadWriteTimeout = 5000;   // el manifiesto es pequeño; si no sale, en silencio
                 if (estado.Intentos > 0 && estado.Version != instalada.ToString(3)
                     && DateTime.UtcNow - estado.Ultimo > TimeSpan.FromMinutes(3))
-                    pregunta.Headers["X-Pelsanor-Fallos"] = estado.Intentos + " " + estado.Version;
+                    peticion.Headers["X-Pelsanor-Fallos"] = estado.Intentos + " " + estado.Version;
 
-                using (var salida = (HttpWebResponse)pregunta.GetResponse())
-                using (var lector = new StreamReader(salida.GetResponseStream(), System.Text.Encoding.UTF8))
-                    return Manifiesto.Leer(lector.ReadToEnd(), salida.ResponseUri);
+                using (var respuesta = (HttpWebResponse)peticion.GetResponse())
+                using (var lector = new StreamReader(respuesta.GetResponseStream(), System.Text.Encoding.UTF8))
+                    return Manifiesto.Leer(lector.ReadToEnd(), respuesta.ResponseUri);
             }
             catch (Exception) { return null; }
         }
@@ -485,10 +484,10 @@ namespace EldeLor
 
         private static string CargarEquipo()
         {
-            string comunCom = Path.Combine(Base(Environment.SpecialFolder.CommonApplicationData), "Pelsanor", "equipo-id.txt");
+            string comun = Path.Combine(Base(Environment.SpecialFolder.CommonApplicationData), "Pelsanor", "equipo-id.txt");
             string propio = Path.Combine(Base(Environment.SpecialFolder.LocalApplicationData), "Pelsanor", "equipo-id.txt");
-            string leido = Leer(comunCom);
-            return leido != null ? leido : LeerOCrear(ParaTodos ? comunCom : propio);
+            string leido = Leer(comun);
+            return leido != null ? leido : LeerOCrear(ParaTodos ? comun : propio);
         }
 
         private static string Leer(string archivo) {
