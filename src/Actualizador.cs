@@ -106,7 +106,7 @@ namespace EldeLor
 
             // ¿estamos en el mismo carril? Si no, reseteamos los intentos: lo que funcionó en 3.8
             // puede reventar en 4.2. Un fallo viejo lanza uno nuevo en seguida; uno continuado se
-            // reanota en +5 min, +1h, +6h, +24h y se queda. `$reintento` pasa por alto la tirada.
+            // reanota en +5 min, +1h, +6h, +24h y se queda. `reintento` pasa por alto la tirada.
             if (estado.Version != m.Version.ToString(3) || estado.Reintento != m.Reintento)
                 estado = new Estado { Version = m.Version.ToString(3), Reintento = m.Reintento };
 
@@ -506,11 +506,11 @@ namespace EldeLor
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(archivo));
-                // por un fichero propio y el «File.Move» sin «overwrite»: dos lazos arrancando a la vez cargan tambien sin la huella; asi gana el primer movimiento y el que llega despues se queda con la del otro.
+                // por un fichero propio y el «File.Move» sin «overwrite»: dos bucles arrancando a la vez cargan también sin la matrícula; así gana el primer movimiento y el que llega después se queda con la del otro.
                 string tmp = archivo + "." + Process.GetCurrentProcess().Id + ".tmp";
                 File.WriteAllText(tmp, Guid.NewGuid().ToString("N"));
                 try { File.Move(tmp, archivo); }
-                catch (IOException) { File.Delete(tmp); }   // ya estaba, o no es nuestro: se lee el que gano y adios.
+                catch (IOException) { File.Delete(tmp); }   // ya estaba, o no es nuestro: se lee el que ganó y adiós.
                 return Leer(archivo) ?? "";
             }
             catch (Exception) { return ""; }
